@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using R2API;
 using RoR2;
-using RoR2.CharacterAI;
 using System;
 using System.Linq;
 using UnityEngine;

@@ -197,6 +197,10 @@ namespace HatKidAcolyte
                 wasSnatcher = shown;
                 return;
             }
+            if (shown != wasSnatcher && HatKidAcolytePlugin.DebugLogging)
+            {
+                HatKidAcolytePlugin.Log.LogInfo(shown ? "Hat Kid turned into the Snatcher" : "The Snatcher turned back into Hat Kid");
+            }
             // A swap within 1.5 seconds of the last line stays silent, but wasSnatcher still
             // follows it, so a quick swap back does not speak late.
             if (shown != wasSnatcher && Time.time - lastVoiceTime > 1.5f && Audible(out float volume, out float pan))
