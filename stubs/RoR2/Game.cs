@@ -165,7 +165,7 @@ namespace RoR2
         {
             if (!prefab) return;
             GameObject effect = UnityEngine.Object.Instantiate(prefab);
-            effect.transform.position = data.origin;
+            effect.transform.position = data?.origin ?? Vector3.zero;
             effect.GetComponent<EffectComponent>().effectData = data;
         }
     }
