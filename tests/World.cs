@@ -46,6 +46,10 @@ static class World
         foreach (Transform root in Roots().Except(booted)) UnityEngine.Object.Destroy(root.gameObject);
         Voice.StopAll();
         PauseManager.isPaused = false;
+        Settings.Entry<bool>("Snatcher", "PlayVoice").Value = true;
+        Settings.Entry<float>("Snatcher", "VoiceVolume").Value = 0.45f;
+        Settings.Entry<bool>("Debug", "LogTransformations").Value = false;
+        foreach (string volume in new[] { "volume_master", "volume_sfx" }) RoR2.Console.instance.FindConVar(volume).SetString("100");
         Engine.Frame(2f);
     }
 
