@@ -47,7 +47,6 @@ namespace UnityEngine
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])poses.Clone(); set => poses = (Matrix4x4[])value.Clone(); }
-        public int vertexCount => verts.Length;
 
         public void SetIndices(int[] values, MeshTopology topology, int submesh)
         {
@@ -177,9 +176,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, name = texture.name };
     }
 
     public class Shader : Object
@@ -219,13 +217,11 @@ namespace UnityEngine
 
         public Color GetColor(string property) => colors.TryGetValue(property, out Color c) ? c : Color.clear;
         public void SetColor(string property, Color value) => colors[property] = value;
-        public float GetFloat(string property) => floats.TryGetValue(property, out float f) ? f : 0f;
         public void SetFloat(string property, float value) => floats[property] = value;
         public Texture GetTexture(string property) => textures.TryGetValue(property, out Texture t) ? t : null;
         public void SetTexture(string property, Texture value) => textures[property] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class MaterialPropertyBlock

@@ -227,9 +227,7 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation = Quaternion.identity;
     public Vector3 localScale = Vector3.one;
 
-    public Transform parent { get => parentTransform; set => SetParent(value); }
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
+    public Transform parent => parentTransform;
     public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -264,7 +262,6 @@ public class Transform : Component, IEnumerable
     public Quaternion rotation => parent ? parent.rotation * localRotation : localRotation;
     public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScale) : localScale;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 forward => rotation * Vector3.forward;
 
     public Vector3 TransformPoint(Vector3 p)
     {

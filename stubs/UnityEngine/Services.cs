@@ -71,7 +71,6 @@ namespace UnityEngine.Networking
         public NetworkWriter() => writer = new BinaryWriter(stream);
 
         public void Write(int value) => writer.Write(value);
-        public void Write(uint value) => writer.Write(value);
         public void Write(NetworkInstanceId value) => writer.Write(value.Value);
         public byte[] ToArray() => stream.ToArray();
     }
