@@ -64,14 +64,15 @@ public class LoadTests
         // Unloading a plug-in stops every line still playing.
         for (int i = 0; i < 3; i++) Voice.Play(World.Wav(new short[16000]));
         UnityEngine.Object.Destroy(plugin);
-        Assert.Empty(Playing());
+        Assert.Empty(World.Playing());
     }
 
-    internal static System.Collections.IList Playing() =>
-        (System.Collections.IList)typeof(Voice).GetField("playing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-
-    static SkinnedMeshRenderer Renderer(params string[] boneNames) =>
-        new GameObject("renderer").AddComponent<SkinnedMeshRenderer>() is var r && (r.bones = boneNames.Select(n => n == null ? null : new GameObject(n).transform).ToArray()) != null ? r : null;
+    static SkinnedMeshRenderer Renderer(params string[] boneNames)
+    {
+        var r = new GameObject("renderer").AddComponent<SkinnedMeshRenderer>();
+        r.bones = boneNames.Select(n => n == null ? null : new GameObject(n).transform).ToArray();
+        return r;
+    }
 
     [Fact]
     public void TheMeshReaderMapsFileBonesToTheRenderersByName()

@@ -111,12 +111,12 @@ public class VoiceTests
     public void AtMostEightLinesPlayAndFinishedLinesAreFreed()
     {
         for (int i = 0; i < 9; i++) Voice.Play(World.Wav(new short[16000]));
-        Assert.Equal(8, LoadTests.Playing().Count);
+        Assert.Equal(8, World.Playing().Count);
         Voice.StopAll();
         Voice.Play(World.Wav(new short[80]));
         Thread.Sleep(200);
         Engine.Frame();
-        Assert.Empty(LoadTests.Playing());
+        Assert.Empty(World.Playing());
     }
 
     [Fact]

@@ -63,6 +63,10 @@ static class World
     public static Transform Model(CharacterBody body) => body.modelLocator.modelTransform;
     public static T Part<T>(CharacterBody body, string path) where T : Component => Model(body).Find(path).GetComponent<T>();
 
+    /// <summary>The lines Voice is playing.</summary>
+    public static System.Collections.IList Playing() =>
+        (System.Collections.IList)typeof(Voice).GetField("playing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
     /// <summary>The log lines written while the action ran.</summary>
     public static string[] Logged(Action action)
     {

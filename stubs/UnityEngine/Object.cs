@@ -326,6 +326,7 @@ public static class Engine
 {
     internal static readonly List<Transform> roots = new();
     static readonly Dictionary<(Type, string), MethodInfo> messages = new();
+    static readonly Dictionary<Type, int> orders = new();
 
     /// <summary>Holds a key down for the next frame.</summary>
     public static void PressKey(KeyCode key) => Input.next.Add(key);
@@ -362,7 +363,13 @@ public static class Engine
         var found = new List<Behaviour>();
         foreach (Transform root in roots.ToArray())
             found.AddRange(root.GetComponentsInChildren<Behaviour>().Where(b => b.enabled && b.awoken));
-        return found.OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+        return found.OrderBy(b => Order(b.GetType())).ToList();
+    }
+
+    static int Order(Type type)
+    {
+        if (!orders.TryGetValue(type, out int order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        return order;
     }
 
     internal static void Wake(Component c)
