@@ -288,8 +288,9 @@ namespace HatKidAcolyte
             }
             if (r is TrailRenderer tr)
             {
-                Gradient g = Shift(tr.colorGradient);
-                if (g != tr.colorGradient)
+                Gradient old = tr.colorGradient;
+                Gradient g = Shift(old);
+                if (g != old)
                 {
                     tr.colorGradient = g;
                     any = true;
@@ -297,8 +298,9 @@ namespace HatKidAcolyte
             }
             if (r is LineRenderer lr)
             {
-                Gradient g = Shift(lr.colorGradient);
-                if (g != lr.colorGradient)
+                Gradient old = lr.colorGradient;
+                Gradient g = Shift(old);
+                if (g != old)
                 {
                     lr.colorGradient = g;
                     any = true;
