@@ -12,7 +12,6 @@ using HatKidAcolyte;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using Console = System.Console;
 
 static class Program
@@ -42,8 +41,7 @@ static class Program
         GameHost.LoadPlugins(typeof(BoneMapper).Assembly);
         GameHost.LoadPlugins(typeof(HatKidAcolytePlugin).Assembly);
         GameHost.BuildCatalogs();
-        GameObject prefab = Addressables.LoadAssetAsync<GameObject>(GameHost.Acolyte + "AcolyteBody.prefab").WaitForCompletion();
-        SkinDef[] skins = prefab.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
+        SkinDef[] skins = GameHost.Load("AcolyteBody").GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
         Console.WriteLine("Acolyte skins: " + string.Join(", ", skins.Select(s => Language.GetString(s.nameToken))));
         int hatKid = Array.FindIndex(skins, s => Language.GetString(s.nameToken) == "Hat Kid");
 
@@ -53,7 +51,7 @@ static class Program
         CharacterBody plain = GameHost.SpawnAcolyte(false, new Vector3(0f, 0f, 5f), 0);
         foreach (CharacterBody body in new[] { kid, plain })
         {
-            UnityEngine.Object.Instantiate(Addressables.LoadAssetAsync<GameObject>(GameHost.Acolyte + "AcolyteSwingEffect.prefab").WaitForCompletion(), body.transform);
+            UnityEngine.Object.Instantiate(GameHost.Load("AcolyteSwingEffect"), body.transform);
             var display = new GameObject("DisplayItem");
             display.AddComponent<ItemDisplay>();
             display.AddComponent<MeshRenderer>().sharedMaterial = body.modelLocator.modelTransform.Find("mdlAcolyte/horns").GetComponent<Renderer>().sharedMaterial;
@@ -68,7 +66,7 @@ static class Program
         {
             string who = body == kid ? "Hat Kid" : "Default";
             var fired = new[] { "GlaiveProjectile", "JavelinProjectile", "SoulProjectile" }.Select(p => GameHost.Fire(body, p)).ToArray();
-            GameObject swing = Addressables.LoadAssetAsync<GameObject>(GameHost.Acolyte + "AcolyteSwingEffect.prefab").WaitForCompletion();
+            GameObject swing = GameHost.Load("AcolyteSwingEffect");
             EffectManager.SpawnEffect(swing, new EffectData { origin = body.corePosition, rootObject = body.gameObject }, true);
             EffectManager.SpawnEffect(EffectCatalog.FindEffectIndexFromPrefab(swing), new EffectData { origin = body.corePosition + Vector3.up }, true);
             Engine.Frames(30);

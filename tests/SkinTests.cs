@@ -9,11 +9,11 @@ public class SkinTests
 {
     public SkinTests() => World.Reset();
 
-    static Color BlockColour(Renderer r, string name)
+    static MaterialPropertyBlock Block(Renderer r)
     {
         var block = new MaterialPropertyBlock();
         r.GetPropertyBlock(block);
-        return block.GetColor(name);
+        return block;
     }
 
     [Fact]
@@ -65,10 +65,8 @@ public class SkinTests
         foreach (string part in new[] { "left_arm", "right_arm", "horns", "Harvester_Weapon_blade", "Harvester_Weapon_low" })
             Assert.Equal("matAcolyteSpectral_Purple", World.Part<Renderer>(kid, "mdlAcolyte/" + part).sharedMaterial.name);
         var arm = World.Part<Renderer>(kid, "mdlAcolyte/left_arm");
-        Assert.Equal(Purple.Shift(GameHost.Green), BlockColour(arm, "_EmColor"));
-        var block = new MaterialPropertyBlock();
-        arm.GetPropertyBlock(block);
-        Assert.Equal("texSpectralGlow_Purple", block.GetTexture("_RemapTex").name);
+        Assert.Equal(Purple.Shift(GameHost.Green), Block(arm).GetColor("_EmColor"));
+        Assert.Equal("texSpectralGlow_Purple", Block(arm).GetTexture("_RemapTex").name);
 
         Light light = effect.GetComponentInChildren<Light>();
         Assert.Equal(Purple.Shift(GameHost.Green), light.color);
@@ -89,7 +87,7 @@ public class SkinTests
         World.Near(Vector3.one, World.Model(plain).Find("mdlAcolyte").localScale);
         Assert.Null(World.Model(plain).GetComponentInChildren<DynamicBone>(true));
         Assert.Equal("Harvester_Body", World.Part<SkinnedMeshRenderer>(plain, "mdlHarvester/Harvester_Body").sharedMesh.name);
-        Assert.Equal(GameHost.Green, BlockColour(World.Part<Renderer>(plain, "mdlAcolyte/left_arm"), "_EmColor"));
+        Assert.Equal(GameHost.Green, Block(World.Part<Renderer>(plain, "mdlAcolyte/left_arm")).GetColor("_EmColor"));
         Assert.Equal("matAcolyteSpectral", World.Part<Renderer>(plain, "mdlAcolyte/horns").sharedMaterial.name);
     }
 

@@ -10,7 +10,6 @@ using EmotesAPI;
 using HatKidAcolyte;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 static class World
 {
@@ -53,7 +52,7 @@ static class World
         Engine.Frame(2f);
     }
 
-    public static GameObject Prefab(string name) => Addressables.LoadAssetAsync<GameObject>(GameHost.Acolyte + name + ".prefab").WaitForCompletion();
+    public static GameObject Prefab(string name) => GameHost.Load(name);
 
     public static CharacterBody Spawn(bool hatKid = true, bool local = true, Vector3 position = default) =>
         GameHost.SpawnAcolyte(local, position, hatKid ? Array.FindIndex(Skins, s => s.nameToken == "TELLATO_HATKIDACOLYTE_SKIN_NAME") : 0);

@@ -197,6 +197,9 @@ public static class GameHost
         return tex;
     }
 
+    /// <summary>The prefab under the key (a name under the Acolyte's folder).</summary>
+    public static GameObject Load(string name) => Addressables.LoadAssetAsync<GameObject>(Acolyte + name + ".prefab").WaitForCompletion();
+
     public static void LoadPlugins(Assembly assembly) => Chainloader.Load(assembly);
 
     /// <summary>Builds the body, projectile and effect catalogs, then fires RoR2Application.onLoad.</summary>
@@ -218,8 +221,7 @@ public static class GameHost
     /// <summary>A player's Acolyte, the local one or another player's, in the given skin.</summary>
     public static CharacterBody SpawnAcolyte(bool local, Vector3 position, int skinIndex)
     {
-        GameObject prefab = Addressables.LoadAssetAsync<GameObject>(Acolyte + "AcolyteBody.prefab").WaitForCompletion();
-        CharacterBody body = Object.Instantiate(prefab.GetComponent<CharacterBody>());
+        CharacterBody body = Object.Instantiate(Load("AcolyteBody").GetComponent<CharacterBody>());
         body.transform.position = position;
         body.isPlayerControlled = true;
         body.hasEffectiveAuthority = local;
@@ -228,11 +230,10 @@ public static class GameHost
         return body;
     }
 
-    /// <summary>Fires the projectile under the key (a name under the Acolyte's folder); its ghost spawns in its first frame.</summary>
+    /// <summary>Fires the projectile of that name; its ghost spawns in its first frame.</summary>
     public static ProjectileController Fire(CharacterBody owner, string name)
     {
-        GameObject prefab = Addressables.LoadAssetAsync<GameObject>(Acolyte + name + ".prefab").WaitForCompletion();
-        ProjectileController projectile = Object.Instantiate(prefab.GetComponent<ProjectileController>());
+        ProjectileController projectile = Object.Instantiate(Load(name).GetComponent<ProjectileController>());
         projectile.owner = owner.gameObject;
         projectile.transform.position = owner.corePosition;
         return projectile;

@@ -388,6 +388,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>The first live, enabled camera.</summary>
-        public static Camera main => Engine.roots.SelectMany(r => r.GetComponentsInChildren<Camera>()).FirstOrDefault(c => c.enabled);
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
     }
 }

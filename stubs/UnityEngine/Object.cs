@@ -360,10 +360,7 @@ public static class Engine
     /// <summary>Every live, enabled behaviour, in [DefaultExecutionOrder] order.</summary>
     static List<Behaviour> Live()
     {
-        var found = new List<Behaviour>();
-        foreach (Transform root in roots.ToArray())
-            found.AddRange(root.GetComponentsInChildren<Behaviour>().Where(b => b.enabled && b.awoken));
-        return found.OrderBy(b => Order(b.GetType())).ToList();
+        return Object.FindObjectsOfType<Behaviour>().Where(b => b.enabled && b.awoken).OrderBy(b => Order(b.GetType())).ToList();
     }
 
     static int Order(Type type)
