@@ -31,13 +31,13 @@ namespace HatKidAcolyte
         /// Taken as it stands: sharedMesh is only written when it differs from this, so it is
         /// compared by reference every frame.
         /// </summary>
-        internal static UnityEngine.Mesh snatcherMesh;
+        internal static Mesh snatcherMesh;
         /// <summary>
         /// Put on every found hidden Harvester part each frame, which keeps those parts drawing
         /// nothing while it has no geometry.
         /// </summary>
-        internal static UnityEngine.Mesh emptyMesh;
-        internal static UnityEngine.Material snatcherMaterial;
+        internal static Mesh emptyMesh;
+        internal static Material snatcherMaterial;
         /// <summary>
         /// Paths under mdlHarvester. Names that resolve to no SkinnedMeshRenderer are dropped in
         /// Awake, so a stale name costs nothing.
@@ -368,8 +368,8 @@ namespace HatKidAcolyte
                 return;
             }
 
-            // Put on mdlAcolyte where it exists. transform.transform is just this object.
-            DynamicBone db = (transform.Find("mdlAcolyte") ?? transform.transform).gameObject.AddComponent<DynamicBone>();
+            // Put on mdlAcolyte where it exists.
+            DynamicBone db = (transform.Find("mdlAcolyte") ?? transform).gameObject.AddComponent<DynamicBone>();
             db.m_Root = tail;
             db.m_UpdateRate = 60f;
             db.m_Damping = 0.18f;
