@@ -80,10 +80,10 @@ namespace HatKidAcolyte
                 for (int i = 0; i < vertexCount; i++) normals[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 for (int i = 0; i < vertexCount; i++) uvs[i] = new Vector2(r.ReadSingle(), r.ReadSingle());
 
-                int[] vgNames = new int[vertexCount * 4];
+                int[] boneIndices = new int[vertexCount * 4];
                 // Each vertex stores four file-order bone indices, which are remapped here into
                 // renderer order. An index past the file's bone count throws.
-                for (int i = 0; i < vgNames.Length; i++) vgNames[i] = map[r.ReadInt32()];
+                for (int i = 0; i < boneIndices.Length; i++) boneIndices[i] = map[r.ReadInt32()];
 
                 var weights = new BoneWeight[vertexCount];
                 for (int i = 0; i < vertexCount; i++)
@@ -92,7 +92,7 @@ namespace HatKidAcolyte
                     float w0 = r.ReadSingle(), w1 = r.ReadSingle(), w2 = r.ReadSingle(), w3 = r.ReadSingle();
                     weights[i] = new BoneWeight
                     {
-                        boneIndex0 = vgNames[i * 4], boneIndex1 = vgNames[i * 4 + 1], boneIndex2 = vgNames[i * 4 + 2], boneIndex3 = vgNames[i * 4 + 3],
+                        boneIndex0 = boneIndices[i * 4], boneIndex1 = boneIndices[i * 4 + 1], boneIndex2 = boneIndices[i * 4 + 2], boneIndex3 = boneIndices[i * 4 + 3],
                         weight0 = w0, weight1 = w1, weight2 = w2, weight3 = w3
                     };
                 }
