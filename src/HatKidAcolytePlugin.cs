@@ -103,11 +103,11 @@ namespace HatKidAcolyte
 
             Material template = Load<Material>("RoR2/DLC4/Acolyte/matAcolyteBody.mat");
             Material bodyMaterial = Assets.MakeMaterial(template, "matHatKidBody", Assets.ReadTexture("hatkid_body.png"), false);
-            Texture2D face1 = Assets.ReadTexture("hatkid_face.png");
-            Material faceMaterial = Assets.MakeMaterial(template, "matHatKidFace", face1, true);
+            Texture2D faceTexture = Assets.ReadTexture("hatkid_face.png");
+            Material faceMaterial = Assets.MakeMaterial(template, "matHatKidFace", faceTexture, true);
             // The unmodified face texture is kept alongside the smug one so the controller can
             // switch between the two.
-            HatKidController.normalFace = face1;
+            HatKidController.normalFace = faceTexture;
             HatKidController.smugFace = Assets.ReadTexture("hatkid_face_smug.png");
             Material weaponMaterial = Assets.MakeMaterial(template, "matHatKidUmbrella", Assets.ReadTexture("umbrella.png"), false);
 
@@ -121,7 +121,7 @@ namespace HatKidAcolyte
 
             // These extra ghost replacements are appended after the two umbrella ghosts in the
             // skin's replacement list.
-            var elseSkins = PurpleEffects.Setup(new HarmonyLib.Harmony(PluginGUID), new[] { projectilePrefab, javelinPrefab });
+            var purpleGhosts = PurpleEffects.Setup(new HarmonyLib.Harmony(PluginGUID), new[] { projectilePrefab, javelinPrefab });
 
             // BaseSkins points at the default skin, so anything this skin does not set is taken
             // from it.
@@ -152,7 +152,7 @@ namespace HatKidAcolyte
                 {
                     new SkinDefParams.ProjectileGhostReplacement { projectilePrefab = projectilePrefab, projectileGhostReplacementPrefab = ghostPrefab },
                     new SkinDefParams.ProjectileGhostReplacement { projectilePrefab = javelinPrefab, projectileGhostReplacementPrefab = javelinGhost }
-                }.Concat(elseSkins).ToArray(),
+                }.Concat(purpleGhosts).ToArray(),
                 GameObjectActivations = Array.Empty<SkinDefParams.GameObjectActivation>(),
                 MinionSkinReplacements = Array.Empty<SkinDefParams.MinionSkinReplacement>()
             });
@@ -179,9 +179,7 @@ namespace HatKidAcolyte
             HatKidController.snatcherMaterial = snatcherMaterial;
 
             // This is a shared mesh with no vertices, created once and handed to the controller.
-            Mesh emptyMesh = new Mesh();
-            emptyMesh.name = "HatKidAcolyteEmpty";
-            HatKidController.emptyMesh = emptyMesh;
+            HatKidController.emptyMesh = new Mesh { name = "HatKidAcolyteEmpty" };
 
             HatKidController.hiddenHarvesterParts = new[]
             {
