@@ -36,12 +36,12 @@ static class UmbrellaGhost
     public static GameObject CreateJavelin(GameObject original, Mesh skinnedUmbrella, Material material)
     {
         var ghost = PrefabAPI.InstantiateClone(original, "HatKidUmbrellaJavelinGhost", false);
-        var pot = ghost.GetComponentInChildren<MeshFilter>(true);
-        var potRenderer = pot ? pot.GetComponent<MeshRenderer>() : null;
-        if (!pot || !potRenderer || !pot.sharedMesh) return ghost; // nothing to replace
+        var javelin = ghost.GetComponentInChildren<MeshFilter>(true);
+        var javelinRenderer = javelin ? javelin.GetComponent<MeshRenderer>() : null;
+        if (!javelin || !javelinRenderer || !javelin.sharedMesh) return ghost; // nothing to replace
 
         // The mesh's extent along the ghost's forward axis.
-        var b = pot.sharedMesh.bounds;
+        var b = javelin.sharedMesh.bounds;
         var front = float.MaxValue; var back = float.MinValue;
         for (var i = 0; i < 8; i++)
         {
@@ -50,31 +50,31 @@ static class UmbrellaGhost
                 (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
             // The corners go into the ghost's own space, so the extent holds even if the mesh
             // child is rotated or scaled.
-            var z = ghost.transform.InverseTransformPoint(pot.transform.TransformPoint(corner)).z;
+            var z = ghost.transform.InverseTransformPoint(javelin.transform.TransformPoint(corner)).z;
             front = Mathf.Min(front, z); back = Mathf.Max(back, z);
         }
-        var potGlow = potRenderer.sharedMaterials.Length > 1 ? potRenderer.sharedMaterials[1] : null;
-        potRenderer.enabled = false;
-        var tip = TipForward(skinnedUmbrella, out var length);
-        var flare = new GameObject("Umbrella").transform;
-        flare.SetParent(ghost.transform, false);
+        var glowMaterial = javelinRenderer.sharedMaterials.Length > 1 ? javelinRenderer.sharedMaterials[1] : null;
+        javelinRenderer.enabled = false;
+        var umbrellaMesh = TipForward(skinnedUmbrella, out var length);
+        var umbrella = new GameObject("Umbrella").transform;
+        umbrella.SetParent(ghost.transform, false);
         // The tip, at the mesh's origin, sits at the back end, so the umbrella spans the hidden
         // mesh's length.
-        flare.localPosition = new Vector3(0f, 0f, back);
+        umbrella.localPosition = new Vector3(0f, 0f, back);
         // E.g. a mesh 2 long with an umbrella 1.5 long gives scale 2 × 0.8 / 1.5 ≈ 1.07.
-        flare.localScale = Vector3.one * ((back - front) * JavelinScale / length);
-        flare.gameObject.AddComponent<MeshFilter>().sharedMesh = tip;
-        flare.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
-        if (potGlow)
+        umbrella.localScale = Vector3.one * ((back - front) * JavelinScale / length);
+        umbrella.gameObject.AddComponent<MeshFilter>().sharedMesh = umbrellaMesh;
+        umbrella.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+        if (glowMaterial)
         {
-            var halo = new GameObject("UmbrellaGlow").transform;
-            halo.SetParent(flare, false);
+            var glow = new GameObject("UmbrellaGlow").transform;
+            glow.SetParent(umbrella, false);
             // Pulled back by 2% of the length, with 4% extra scale, so the glow surrounds the
             // umbrella without z-fighting.
-            halo.localPosition = new Vector3(0f, 0f, -length * 0.02f);
-            halo.localScale = Vector3.one * 1.04f;
-            halo.gameObject.AddComponent<MeshFilter>().sharedMesh = tip;
-            halo.gameObject.AddComponent<MeshRenderer>().sharedMaterial = potGlow;
+            glow.localPosition = new Vector3(0f, 0f, -length * 0.02f);
+            glow.localScale = Vector3.one * 1.04f;
+            glow.gameObject.AddComponent<MeshFilter>().sharedMesh = umbrellaMesh;
+            glow.gameObject.AddComponent<MeshRenderer>().sharedMaterial = glowMaterial;
         }
         return ghost;
     }
@@ -84,13 +84,13 @@ static class UmbrellaGhost
         var verts = src.vertices;
         var normals = src.normals;
         // The turn points the umbrella's long axis down Z, the ghost's forward axis.
-        var axis = Quaternion.Euler(90f, 0f, 0f);
+        var turn = Quaternion.Euler(90f, 0f, 0f);
         var back = float.MinValue;
         var front = float.MaxValue;
         for (var i = 0; i < verts.Length; i++)
         {
-            verts[i] = axis * (verts[i] - src.bounds.center);
-            normals[i] = axis * normals[i];
+            verts[i] = turn * (verts[i] - src.bounds.center);
+            normals[i] = turn * normals[i];
             back = Mathf.Max(back, verts[i].z);
             front = Mathf.Min(front, verts[i].z);
         }
@@ -110,10 +110,10 @@ static class UmbrellaGhost
         var verts = src.vertices;
         var normals = src.normals;
         var center = src.bounds.center;
-        var to = Quaternion.Euler(0f, 0f, -90f);
+        var turn = Quaternion.Euler(0f, 0f, -90f);
         for (var i = 0; i < verts.Length; i++)
         {
-            verts[i] = to * (verts[i] - center); normals[i] = to * normals[i];
+            verts[i] = turn * (verts[i] - center); normals[i] = turn * normals[i];
         }
         var mesh = new Mesh { name = "UmbrellaThrown", vertices = verts, normals = normals, uv = src.uv };
         mesh.SetIndices(src.GetIndices(0), MeshTopology.Triangles, 0);
