@@ -75,7 +75,7 @@ static class Program
                 Transform umbrella = p.ghost.transform.Find("Transform/Umbrella") ?? p.ghost.transform.Find("Umbrella");
                 string spin = umbrella && umbrella.GetComponent<Spinner>() ? $", spinning umbrella now at {Angle(umbrella.localRotation):F0} degrees" : "";
                 Transform glow = p.ghost.transform.Find("Umbrella/UmbrellaGlow");
-                string javelin = glow ? $", pot {(p.ghost.transform.Find("Pot").GetComponent<Renderer>().enabled ? "shown" : "hidden")}, umbrella scale {umbrella.localScale.x:F2}, glow {glow.GetComponent<Renderer>().sharedMaterial.name}" : "";
+                string javelin = glow ? $", javelin {(p.ghost.transform.Find("Javelin").GetComponent<Renderer>().enabled ? "shown" : "hidden")}, umbrella scale {umbrella.localScale.x:F2}, glow {glow.GetComponent<Renderer>().sharedMaterial.name}" : "";
                 Console.WriteLine($"{who} fired {p.name}: ghost {p.ghost.name}{spin}{javelin}, trail {TrailColour(p)}");
             }
             foreach (EffectComponent e in UnityEngine.Object.FindObjectsOfType<EffectComponent>().Where(e => e.effectData != null && e.transform.parent == null))

@@ -38,14 +38,14 @@ public class EffectTests
     }
 
     [Fact]
-    public void HatKidsJavelinGhostIsATipForwardUmbrellaSizedToThePot()
+    public void HatKidsJavelinGhostIsATipForwardUmbrellaSizedToTheJavelin()
     {
         Transform ghost = Fire(World.Spawn(), "JavelinProjectile").ghost.transform;
         Assert.Equal("HatKidUmbrellaJavelinGhost(Clone)", ghost.name);
-        Assert.False(ghost.Find("Pot").GetComponent<MeshRenderer>().enabled);
+        Assert.False(ghost.Find("Javelin").GetComponent<MeshRenderer>().enabled);
         Transform umbrella = ghost.Find("Umbrella");
         Mesh tip = umbrella.GetComponent<MeshFilter>().sharedMesh;
-        // The pot runs from z -1 to 1; the umbrella, 1.5 long, is turned along z with its tip at 0.
+        // The javelin runs from z -1 to 1; the umbrella, 1.5 long, is turned along z with its tip at 0.
         World.Near(new Vector3(0f, 0f, 1f), umbrella.localPosition);
         World.Near(Vector3.one * (2f * 0.8f / 1.5f), umbrella.localScale);
         Assert.Equal(-1.5f, tip.bounds.min.z, 5);

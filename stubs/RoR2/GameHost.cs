@@ -71,9 +71,9 @@ public static class GameHost
 
         GameObject javelinGhost = Prefab("JavelinGhost");
         javelinGhost.AddComponent<ProjectileGhostController>();
-        Transform pot = Node("Pot", javelinGhost.transform);
-        pot.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh("Pot", new Vector3(-0.2f, 0, -1), new Vector3(0.2f, 0, 1), new Vector3(0, 0.3f, 1));
-        pot.gameObject.AddComponent<MeshRenderer>().sharedMaterials = new[] { harvester, spectral };
+        Transform javelin = Node("Javelin", javelinGhost.transform);
+        javelin.gameObject.AddComponent<MeshFilter>().sharedMesh = Mesh("Javelin", new Vector3(-0.2f, 0, -1), new Vector3(0.2f, 0, 1), new Vector3(0, 0.3f, 1));
+        javelin.gameObject.AddComponent<MeshRenderer>().sharedMaterials = new[] { harvester, spectral };
         Projectile("JavelinProjectile").ghostPrefab = javelinGhost;
 
         GameObject soulGhost = Prefab("SoulProjectileGhost");
