@@ -34,7 +34,7 @@ public class EffectTests
         Engine.Frame(1f / 12f);
         World.Near(Vector3.right, Quaternion.Inverse(before) * umbrella.localRotation * Vector3.forward);
         // The game's own ghost stays as it was.
-        Assert.Null(World.Prefab("GlaiveProjectileGhost").transform.Find("Transform/Umbrella"));
+        Assert.Null(GameHost.Load("GlaiveProjectileGhost").transform.Find("Transform/Umbrella"));
     }
 
     [Fact]
@@ -98,7 +98,7 @@ public class EffectTests
         Engine.Frame();
         Assert.Equal(GameHost.Green, never.GetComponentInChildren<TrailRenderer>().colorGradient.colorKeys[0].color);
 
-        ProjectileController untracked = Object.Instantiate(World.Prefab("SoulProjectile").GetComponent<ProjectileController>());
+        ProjectileController untracked = Object.Instantiate(GameHost.Load("SoulProjectile").GetComponent<ProjectileController>());
         untracked.catalogIndex = -1;
         untracked.owner = kid.gameObject;
         Engine.Frame();
@@ -119,7 +119,7 @@ public class EffectTests
     public void AGreenEffectSpawnsAsItsPurpleCopyForHatKidByPrefabOrByIndex()
     {
         CharacterBody kid = World.Spawn(), plain = World.Spawn(hatKid: false, local: false, position: new Vector3(0f, 0f, 10f));
-        GameObject swing = World.Prefab("AcolyteSwingEffect");
+        GameObject swing = GameHost.Load("AcolyteSwingEffect");
         EffectIndex index = EffectCatalog.FindEffectIndexFromPrefab(swing);
         Assert.Equal(PurpleSwing, Spawned(() => EffectManager.SpawnEffect(swing, new EffectData { rootObject = kid.gameObject, origin = plain.corePosition }, true)));
         Assert.Equal(PurpleSwing, Spawned(() => EffectManager.SpawnEffect(index, new EffectData { origin = new Vector3(0f, 0f, 4f) }, true)));
@@ -131,7 +131,7 @@ public class EffectTests
     public void AnEffectsOwnerIsItsRootsBodyOrModelsBodyElseTheClosestAcolyte()
     {
         CharacterBody kid = World.Spawn();
-        GameObject swing = World.Prefab("AcolyteSwingEffect");
+        GameObject swing = GameHost.Load("AcolyteSwingEffect");
         // A root under Hat Kid's model, and a root on a detached model whose body is Hat Kid.
         Assert.Equal(PurpleSwing, Spawned(() => EffectManager.SpawnEffect(swing, new EffectData { rootObject = World.Model(kid).Find("mdlAcolyte/horns").gameObject }, true)));
         var corpse = new GameObject("corpse").AddComponent<CharacterModel>();

@@ -45,7 +45,7 @@ public class LoadTests
     public void AMissingGameAssetIsLoggedAndThePlugInKeepsRunning()
     {
         string key = GameHost.Acolyte + "AcolyteBody.prefab";
-        GameObject body = World.Prefab("AcolyteBody");
+        GameObject body = GameHost.Load("AcolyteBody");
         GameHost.Content.Remove(key);
         string[] log;
         try

@@ -55,7 +55,7 @@ public class SkinTests
     public void HatKidsSpectralPartsAndAttachedEffectsTurnPurpleAndItemDisplaysAreLeft()
     {
         CharacterBody kid = World.Spawn();
-        GameObject effect = Object.Instantiate(World.Prefab("AcolyteSwingEffect"), kid.transform);
+        GameObject effect = Object.Instantiate(GameHost.Load("AcolyteSwingEffect"), kid.transform);
         var display = new GameObject("Display");
         display.AddComponent<ItemDisplay>();
         display.AddComponent<MeshRenderer>().sharedMaterial = World.Part<Renderer>(kid, "mdlAcolyte/horns").sharedMaterial;

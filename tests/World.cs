@@ -33,7 +33,7 @@ static class World
         GameHost.LoadPlugins(typeof(HatKidAcolytePlugin).Assembly);
         GameHost.BuildCatalogs();
         GameHost.StartRun();
-        Skins = Prefab("AcolyteBody").GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
+        Skins = GameHost.Load("AcolyteBody").GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
         booted = Roots();
     }
 
@@ -51,8 +51,6 @@ static class World
         foreach (string volume in new[] { "volume_master", "volume_sfx" }) RoR2.Console.instance.FindConVar(volume).SetString("100");
         Engine.Frame(2f);
     }
-
-    public static GameObject Prefab(string name) => GameHost.Load(name);
 
     public static CharacterBody Spawn(bool hatKid = true, bool local = true, Vector3 position = default) =>
         GameHost.SpawnAcolyte(local, position, hatKid ? Array.FindIndex(Skins, s => s.nameToken == "TELLATO_HATKIDACOLYTE_SKIN_NAME") : 0);
