@@ -188,7 +188,8 @@ namespace BepInEx.Configuration
             entries.Add(entry);
             try
             {
-                if (written.TryGetValue((section, key), out string text)) entry.Value = (T)FromText(text, typeof(T));
+                // Setting the value saves the file.
+                if (written.TryGetValue((section, key), out string text)) { entry.Value = (T)FromText(text, typeof(T)); return entry; }
             }
             catch (FormatException) { }
             Save();
